@@ -51,8 +51,10 @@ namespace NetServerLib
         //Dele_DeleteSession
         public Dele_DeleteSession OnDeleteSession;
 
-        [DllImport("kernel32.dll")]
-        public static extern uint GetTickCount();
+        public static uint GetTickCount()
+        {
+            return (uint)Environment.TickCount;
+        }
 
         protected AsyncCallback AsyncCallback_BeginSend;
         protected AsyncCallback AsyncCallback_BeginReceive;
