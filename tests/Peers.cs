@@ -8,6 +8,9 @@ using System.Threading;
 
 using Xunit;
 
+// Sessions read the INI file in their constructor and tests share loopback ports: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NetServerLib.Tests
 {
     /// <summary>
@@ -131,13 +134,32 @@ namespace NetServerLib.Tests
             return ObjectConvert.GetSendData(req);
         }
 
-        public static TestSession Connect(int nPort)
+        /// <summary>
+        /// A plain socket connected to the port, for bytes the library's client wouldn't send.
+        /// </summary>
+        public static Socket RawConnect(int nPort, string strAddress = "127.0.0.1")
         {
-            TestSession client = new TestSession();
-            Assert.Equal(0, client.Connect("127.0.0.1", nPort, null));
-            Assert.True(client.m_evConnected.Wait(TIMEOUT), "no OnConnected");
-            Assert.Equal(0, client.m_nConnectErr);
-            return client;
+            Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            sock.Connect(IPAddress.Parse(strAddress), nPort);
+            sock.ReceiveTimeout = TIMEOUT;
+            return sock;
+        }
+
+        /// <summary>
+        /// Reads until the peer closes: true when it did, false when nothing happened before the timeout.
+        /// </summary>
+        public static bool ClosedByPeer(Socket sock)
+        {
+            byte[] btBuffer = new byte[4096];
+            try
+            {
+                while (sock.Receive(btBuffer) > 0) { }
+                return true;
+            }
+            catch (SocketException e)
+            {
+                return e.SocketErrorCode != SocketError.TimedOut;
+            }
         }
     }
 
@@ -147,6 +169,7 @@ namespace NetServerLib.Tests
     public abstract class ServerTestBase : IDisposable
     {
         protected readonly NetServerMan m_Man = new NetServerMan();
+        protected readonly int m_nPort = Peers.FreePort();
         protected readonly List<BaseSession> m_lstClient = new List<BaseSession>();
 
         protected TestAcceptor StartServer(TestAcceptor acceptor)
@@ -156,10 +179,13 @@ namespace NetServerLib.Tests
             return acceptor;
         }
 
-        protected TestSession Connect(int nPort)
+        protected TestSession Connect(int nPort, string strAddress = "127.0.0.1")
         {
-            TestSession client = Peers.Connect(nPort);
+            TestSession client = new TestSession();
             m_lstClient.Add(client);
+            Assert.Equal(0, client.Connect(strAddress, nPort, null));
+            Assert.True(client.m_evConnected.Wait(Peers.TIMEOUT), "no OnConnected");
+            Assert.Equal(0, client.m_nConnectErr);
             return client;
         }
 
