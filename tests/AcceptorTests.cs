@@ -1,5 +1,7 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 
 using Xunit;
 
@@ -56,6 +58,44 @@ namespace NetServerLib.Tests
 
             m_Man.DeleteAcceptor(typeof(TestSession), PROTOCOL_TYPE.TCP, m_nPort);
             Assert.Throws<SocketException>(() => Peers.RawConnect(m_nPort));
+        }
+
+        /// <summary>
+        /// Its OnAccepted fails on the first connection, once a second one waits to be accepted.
+        /// </summary>
+        class FailingAcceptor : TestAcceptor
+        {
+            public readonly ManualResetEventSlim m_evSecond = new ManualResetEventSlim();
+            int m_nCount;
+
+            public FailingAcceptor(int nPort) : base(PROTOCOL_TYPE.TCP, nPort) { }
+
+            protected override void OnAccepted(AcceptInfo Info)
+            {
+                if (Interlocked.Increment(ref m_nCount) == 1)
+                {
+                    m_evSecond.Wait(Peers.TIMEOUT);
+                    throw new InvalidOperationException("session handler failed");
+                }
+                base.OnAccepted(Info);
+            }
+        }
+
+        [Fact]
+        public void FailingOnAcceptedClosesOnlyThatConnection()
+        {
+            FailingAcceptor acceptor = (FailingAcceptor)StartServer(new FailingAcceptor(m_nPort));
+
+            using (Socket first = Peers.RawConnect(m_nPort))
+            {
+                TestSession second = Connect(m_nPort);
+                acceptor.m_evSecond.Set();
+                Assert.True(Peers.ClosedByPeer(first));
+
+                TestSession server = acceptor.TakeSession();
+                Assert.True(second.SendObject(ObjectConvert.MEDIA_SESSION_TYPE.BACKUP));
+                Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.BACKUP, server.TakeObject());
+            }
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace NetServerLib.Tests
             byte[] btFrame = Peers.Frame(ObjectConvert.MEDIA_SESSION_TYPE.PLAVBACKTEST);
             Assert.Equal(btFrame.Length.ToString("D10"), Encoding.ASCII.GetString(btFrame, 0, ObjectConvert.PACKET_SIZE));
 
-            RecvPacket packet = new RecvPacket(this, btFrame.Length);
+            RecvPacket packet = new RecvPacket(null, btFrame.Length);
             btFrame.CopyTo(packet.Buffer, 0);
             packet.RecvLength = btFrame.Length - 1;
             Assert.False(ObjectConvert.CheckRecvPacket(packet));
@@ -29,29 +29,51 @@ namespace NetServerLib.Tests
 
             ReqMediaType req = Assert.IsType<ReqMediaType>(ObjectConvert.GetRecvData(packet));
             Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAVBACKTEST, req.MediaSessType);
+
+            TestSession session = new TestSession();
+            session.DispatchPacket(packet);
+            Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAVBACKTEST, session.TakeObject());
+            Assert.Equal(0, packet.RecvLength);
+        }
+
+        [Serializable]
+        public class CarrierObj : BaseObj
+        {
+            public object m_Inner = new Version(1, 2);
         }
 
         [Fact]
         public void MalformedObjectDataGivesNull()
         {
             Assert.Null(ObjectConvert.GetRecvData(new RecvPacket(this, ObjectConvert.PACKET_SIZE - 1)));
+            Assert.Null(ObjectConvert.GetRecvData(new RecvPacket(this, 32)));
             Assert.Null(ObjectConvert.BytesToObject(Encoding.ASCII.GetBytes("not a serialized object")));
+
+            // a message may only rebuild BaseObj types and enums, not any type a peer names
+            byte[] btFrame = ObjectConvert.GetSendData(new CarrierObj());
+            RecvPacket packet = new RecvPacket(null, btFrame.Length);
+            btFrame.CopyTo(packet.Buffer, 0);
+            packet.RecvLength = btFrame.Length;
+            Assert.True(ObjectConvert.CheckRecvPacket(packet));
+            Assert.Null(ObjectConvert.GetRecvData(packet));
         }
 
         [Theory]
-        [InlineData(MEDIA_TYPE.VIDEO_H264, 0)]
-        [InlineData(MEDIA_TYPE.VIDEO_MJPEG, 0)]
-        [InlineData(MEDIA_TYPE.VIDEO_MPEG4, 0)]
-        [InlineData(MEDIA_TYPE.AUDIO_ULAW, 0)]
-        [InlineData(MEDIA_TYPE.METADATA, 0)]
-        [InlineData(MEDIA_TYPE.METADATA, 16)]
-        public void MediaObjectTakesHeaderValues(MEDIA_TYPE nType, int nFrameSize)
+        [InlineData(MEDIA_TYPE.VIDEO_H264, FRAME_TYPE.I_FRAME)]
+        [InlineData(MEDIA_TYPE.VIDEO_H264, FRAME_TYPE.P_FRAME)]
+        [InlineData(MEDIA_TYPE.VIDEO_MJPEG, FRAME_TYPE.P_FRAME)]
+        [InlineData(MEDIA_TYPE.VIDEO_MPEG4, FRAME_TYPE.P_FRAME)]
+        [InlineData(MEDIA_TYPE.AUDIO_ULAW, FRAME_TYPE.P_FRAME)]
+        [InlineData(MEDIA_TYPE.METADATA, FRAME_TYPE.I_FRAME)]
+        [InlineData(MEDIA_TYPE.METADATA, FRAME_TYPE.P_FRAME)]
+        public void MediaObjectTakesHeaderValues(MEDIA_TYPE nType, FRAME_TYPE nFrameType)
         {
+            int nFrameSize = nFrameType == FRAME_TYPE.I_FRAME ? 0 : 16;
             object header = nType == MEDIA_TYPE.AUDIO_ULAW
                 ? new MEDIA_AUDIO_HEADER { stream_type = 2, rec_time_high = 3, rec_time_low = 4 }
                 : nType == MEDIA_TYPE.METADATA
                 ? new MEDIA_METADATA_HEADER { stream_type = 2, metadata_type = 5, frame_size = nFrameSize, rec_time_high = 3, rec_time_low = 4 }
-                : new MEDIA_VIDEO_HEADER { stream_type = 2, frame_type = 2, frame_sequence = 6, frame_width = 640, frame_height = 480, rec_time_high = 3, rec_time_low = 4 };
+                : new MEDIA_VIDEO_HEADER { stream_type = 2, frame_type = (int)nFrameType, frame_sequence = 6, frame_width = 640, frame_height = 480, rec_time_high = 3, rec_time_low = 4 };
             int nHeadSize = Marshal.SizeOf<VNP_MEDIA_HEADER>();
             byte[] btBuffer = new byte[nHeadSize + Marshal.SizeOf(header) + 8];
             new VNP_MEDIA_HEADER { media_type = (int)nType, media_session = 11 }.ObjectToByteArray(ref btBuffer);
@@ -68,21 +90,16 @@ namespace NetServerLib.Tests
             if (nType == MEDIA_TYPE.VIDEO_MPEG4)
             {
                 Assert.Equal(new[] { 6, 640, 480 }, new[] { media.m_nFrameSequence, media.m_nWidth, media.m_nHeight });
-                Assert.Equal(FRAME_TYPE.P_FRAME, media.m_nFrameType);
             }
             if (nType == MEDIA_TYPE.METADATA)
             {
                 Assert.Equal((METADATA_TYPE)5, media.m_nMetadataType);
-                Assert.Equal(nFrameSize == 0 ? FRAME_TYPE.I_FRAME : FRAME_TYPE.P_FRAME, media.m_nFrameType);
             }
-            if (nType == MEDIA_TYPE.METADATA && nFrameSize == 0)
+            if (nType == MEDIA_TYPE.VIDEO_H264 || nType == MEDIA_TYPE.VIDEO_MPEG4 || nType == MEDIA_TYPE.METADATA)
             {
-                Assert.Empty(media.m_lstFrameData);
+                Assert.Equal(nFrameType, media.m_nFrameType);
             }
-            else
-            {
-                Assert.Equal(btBuffer.ToArrayCopy(nHeadSize), Assert.Single(media.m_lstFrameData));
-            }
+            Assert.Equal(btBuffer.ToArrayCopy(nHeadSize), Assert.Single(media.m_lstFrameData));
         }
 
         [Fact]

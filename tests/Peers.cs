@@ -179,9 +179,9 @@ namespace NetServerLib.Tests
             return acceptor;
         }
 
-        protected TestSession Connect(int nPort, string strAddress = "127.0.0.1")
+        protected TestSession Connect(int nPort, string strAddress = "127.0.0.1", TestSession client = null)
         {
-            TestSession client = new TestSession();
+            client = client ?? new TestSession();
             m_lstClient.Add(client);
             Assert.Equal(0, client.Connect(strAddress, nPort, null));
             Assert.True(client.m_evConnected.Wait(Peers.TIMEOUT), "no OnConnected");

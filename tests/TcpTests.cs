@@ -125,6 +125,56 @@ namespace NetServerLib.Tests
             Assert.True(client.m_evBlocked.IsSet);
         }
 
+        /// <summary>
+        /// Holds the callback of a finished send in OnSent until a send that finds the queue full lets it go,
+        /// then gives it time to find the queue empty before that send queues its packet.
+        /// </summary>
+        class HoldingSession : TestSession
+        {
+            readonly ManualResetEventSlim m_evRelease = new ManualResetEventSlim();
+
+            public override void OnSent(SendPacket packet)
+            {
+                base.OnSent(packet);
+                m_evRelease.Wait(Peers.TIMEOUT);
+            }
+
+            public override void OnBlockSendBuffer()
+            {
+                m_evRelease.Set();
+                Thread.Sleep(300);
+            }
+        }
+
+        [Fact]
+        public void PacketQueuedWhileLastSendCompletesIsSent()
+        {
+            HoldingSession client = (HoldingSession)Connect(m_nPort, client: new HoldingSession());
+            TestSession server = m_Acceptor.TakeSession();
+
+            ThreadPool.QueueUserWorkItem(_ => client.SendObject(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACK));
+            Assert.True(client.m_Sent.TryTake(out _, Peers.TIMEOUT));
+            client.nMaxQueueCount = 0;
+            Assert.True(client.SendObject(ObjectConvert.MEDIA_SESSION_TYPE.BACKUP));
+
+            Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACK, server.TakeObject());
+            Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.BACKUP, server.TakeObject());
+        }
+
+        [Fact]
+        public void ZeroLengthHeaderLeavesSessionToNoticeClose()
+        {
+            TestSession server;
+            using (Socket sock = Peers.RawConnect(m_nPort))
+            {
+                server = m_Acceptor.TakeSession();
+                sock.Send(Encoding.ASCII.GetBytes("0000000000"));
+                Thread.Sleep(200);
+            }
+            Assert.True(server.m_evDisConnected.Wait(Peers.TIMEOUT));
+            Assert.Empty(server.m_Received);
+        }
+
         [Fact]
         public void DisConnectNotifiesBothSidesOnceAndDropsServerSession()
         {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -26,24 +28,34 @@ namespace NetServerLib.Tests
             }
         }
 
+        TestSession ConnectSsl(string strHostName)
+        {
+            TestSession client = new TestSession();
+            m_lstClient.Add(client);
+            client.nProtocolType = PROTOCOL_TYPE.TCP_SSL;
+            Assert.Equal(0, client.ConnectSSL("127.0.0.1", m_nPort, strHostName, null));
+            Assert.True(client.m_evConnected.Wait(Peers.TIMEOUT));
+            return client;
+        }
+
         [Fact]
         public void TlsClientExchangesObjectWithSelfSignedTlsServer()
         {
             TestAcceptor acceptor = StartServer(new TestAcceptor(m_nPort, MakeCertFile(), PASSWORD));
 
-            TestSession client = new TestSession();
-            m_lstClient.Add(client);
-            client.nProtocolType = PROTOCOL_TYPE.TCP_SSL;
-            Assert.Equal(0, client.ConnectSSL("127.0.0.1", m_nPort, "localhost", null));
-            Assert.True(client.m_evConnected.Wait(Peers.TIMEOUT));
+            TestSession client = ConnectSsl("localhost");
             Assert.Equal(0, client.m_nConnectErr);
             Assert.True(client.IsAuthenticated);
+            Assert.True(((SslStream)client.Client).SslProtocol >= SslProtocols.Tls12);
 
             Assert.True(client.SendObject(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACK));
             TestSession server = acceptor.TakeSession();
             Assert.True(server.IsAuthenticated);
             Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACK, server.TakeObject());
             Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACK, client.TakeObject());
+
+            // the certificate names localhost, not the host the client asks for
+            Assert.NotEqual(0, ConnectSsl("otherhost").m_nConnectErr);
         }
 
         [Fact]

@@ -72,11 +72,7 @@ namespace NetServerLib
                 return null;
             }
 
-            RecvPacket newPacket = null;
-            if(Client != null)
-            {
-                newPacket = new RecvPacket(this.Client, nLength);
-            }
+            RecvPacket newPacket = new RecvPacket(this.Client, nLength);
             
             System.Buffer.BlockCopy(this.Buffer, 0, newPacket.Buffer, 0, nLength);
             newPacket.RecvLength = nLength;

@@ -308,9 +308,9 @@ namespace NetServerLib
             catch (Exception ex)
             {
                 NVRUtil.OutputDebugString(2, this, string.Format("[ACCEPT DENIED] LISTEN({0},{1}) {2}", nPort, m_nPtclType, ex.Message));
-                if (info.m_Listener != null)
+                if (info.m_Client != null)
                 {
-                    info.m_Listener.Close();
+                    info.m_Client.Close();
                 }
             }
             finally
@@ -350,7 +350,7 @@ namespace NetServerLib
         private void AuthenticateAsServer(AcceptInfo acptInfo)
         {
             acptInfo.m_SslClient = new SslStream(new NetworkStream(acptInfo.m_Client, true), false);
-            acptInfo.m_SslClient.BeginAuthenticateAsServer(m_Certificate, false, SslProtocols.Tls, true, new AsyncCallback(AC_OnSslAccepted), acptInfo);
+            acptInfo.m_SslClient.BeginAuthenticateAsServer(m_Certificate, false, SslProtocols.None, true, new AsyncCallback(AC_OnSslAccepted), acptInfo);
         }
         #endregion
 

@@ -67,7 +67,7 @@ namespace NetServerLib
 
         public static string ByteArrayToString(this byte[] bytes)
         {
-            string str = System.Text.Encoding.Default.GetString(bytes);
+            string str = System.Text.Encoding.UTF8.GetString(bytes);
             int maxIndex = str.IndexOf('\0');
             if (maxIndex >= 0)
                 str = str.Remove(maxIndex);

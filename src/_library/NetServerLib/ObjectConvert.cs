@@ -23,6 +23,20 @@ namespace NetServerLib
 
         public const int PACKET_SIZE = 10;
 
+        /// <summary>
+        /// BytesToObject 가 만드는 형식: BaseObj 파생 클래스와 열거형만, 그 밖의 형식은 SerializationException
+        /// </summary>
+        private class BaseObjBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
+                if (type != null && (typeof(BaseObj).IsAssignableFrom(type) || type.IsEnum))
+                    return type;
+                throw new System.Runtime.Serialization.SerializationException(String.Format("type not allowed: {0}, {1}", typeName, assemblyName));
+            }
+        }
+
         public static byte[] ObjectToBytes(object obj)
         {
             try
@@ -46,6 +60,7 @@ namespace NetServerLib
             try
             {
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new BaseObjBinder();
                 MemoryStream stream = new MemoryStream(buffer);
                 return bf.Deserialize(stream);
             }
@@ -76,7 +91,7 @@ namespace NetServerLib
                 return false;
             if (packet.PacketLength <= 0)
                 packet.PacketLength = GetDataLength(packet.Buffer, 0, (PACKET_SIZE - 1));
-            if (packet.RecvLength < packet.PacketLength)
+            if (packet.RecvLength < packet.PacketLength || packet.PacketLength <= 0)
                 return false;
 
             return true;
@@ -86,7 +101,7 @@ namespace NetServerLib
         {
             if (packet == null)
                 return null;
-            if (packet.Buffer.Length < PACKET_SIZE)
+            if (packet.Buffer.Length < PACKET_SIZE || packet.PacketLength < PACKET_SIZE)
                 return null;
             int nLength = packet.PacketLength - (PACKET_SIZE);
             byte[] objData = new byte[nLength];
@@ -137,6 +152,7 @@ namespace NetServerLib
                 retVal.m_nMediaID = packetHeader.media_session;
                 retVal.m_nStreamType = (STREAM_TYPE)videoHeader.stream_type;
                 retVal.m_nMediaType = MEDIA_TYPE.VIDEO_H264;
+                retVal.m_nFrameType = (FRAME_TYPE)videoHeader.frame_type;
                 retVal.m_nRecTimeHigh = (uint)videoHeader.rec_time_high;
                 retVal.m_nRecTimeLow = (uint)videoHeader.rec_time_low;
             }
@@ -218,6 +234,7 @@ namespace NetServerLib
                         || ((retVal.m_nMediaType == MEDIA_TYPE.METADATA) && retVal.m_nFrameType == FRAME_TYPE.I_FRAME))
                     {
                         retVal.m_lstFrameData.Clear();
+                        retVal.m_lstFrameData.Add(bodybuf);
                     }
                     else
                     {

@@ -528,6 +528,12 @@ namespace NetServerLib
                     }
 
                     PushSendQueue(packet);
+
+                    // 그 사이 송신 완료 콜백이 빈 큐를 보고 이벤트를 놓았으면 여기서 전송
+                    while (0 < m_SendQueue.Count && m_SendEvent.WaitOne(0) && !BeginSend(0))
+                    {
+                        m_SendEvent.Set();
+                    }
                 }
             }
             //송신 네트워크 큐에러
@@ -614,9 +620,11 @@ namespace NetServerLib
                     if(packet.IsDone())
                     {   // 보내는 걸 전부 보낸경우 추가로 보낼 패킷 전송
                         OnSent(packet);
-                        if(!BeginSend(10))
-                        {
+                        while(!BeginSend(10))
+                        {   // 이벤트를 놓은 뒤 그 사이 큐에 들어온 패킷이 있으면 이어서 전송
                             m_SendEvent.Set();
+                            if(0 == m_SendQueue.Count || !m_SendEvent.WaitOne(0))
+                                break;
                         }
                     }
                     else
@@ -650,9 +658,11 @@ namespace NetServerLib
                             packet.SentLength  += nSendLen;
                             SumSentByteCount(nSendLen);
                             OnSent(packet);
-                            if(!BeginSend(10))
-                            {
+                            while(!BeginSend(10))
+                            {   // 이벤트를 놓은 뒤 그 사이 큐에 들어온 패킷이 있으면 이어서 전송
                                 m_SendEvent.Set();
+                                if(0 == m_SendQueue.Count || !m_SendEvent.WaitOne(0))
+                                    break;
                             }
                         }
                     }                    
@@ -864,7 +874,7 @@ namespace NetServerLib
 
             NVRUtil.OutputDebugString(String.Format("Certificate error: {0}", sslPolicyErrors));
 
-            if (chain.ChainStatus.Length == 1)
+            if (chain.ChainStatus.Length == 1 && (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0)
             {
                 NVRUtil.OutputDebugString(String.Format("chain.ChainStatus.Length == 1"));
                 if (((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.RemoteCertificateChainErrors) || (certificate.Subject == certificate.Issuer))
