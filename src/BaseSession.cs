@@ -183,7 +183,7 @@ namespace NetServerLib
         }
         #endregion
         #region SetProtocolParams
-        public void SumSentByteCount(int nBitCount)
+        public void SumSentByteCount(int nByteCount)
         {
             int nLastPos    = m_nSentBytePos;
             m_nSentBytePos  = (int)(GetTickCount() / 1000 % m_arSentByteRate.Length);
@@ -193,7 +193,7 @@ namespace NetServerLib
                 m_arSentByteRate[nLastPos] = 0;
             }
 
-            m_arSentByteRate[m_nSentBytePos] += nBitCount;
+            m_arSentByteRate[m_nSentBytePos] += nByteCount;
         }
         public int GetSentByteRate()
         {
@@ -799,7 +799,7 @@ namespace NetServerLib
             }
         }
 
-        private void WC_OnRecevied(Object state)
+        private void WC_OnReceived(Object state)
         {
             if (m_bConnected == true)
                 OnReceived((RecvPacket)state);

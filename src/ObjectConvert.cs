@@ -16,9 +16,9 @@ namespace NetServerLib
             NONE = 0,
             PLAYBACK = 1,
             BACKUP = 2,
-            PLAVBACKTEST = 3,
-            PLAVBACKTEST1 = 4,
-            PLAVBACKTEST2 = 5,
+            PLAYBACKTEST = 3,
+            PLAYBACKTEST1 = 4,
+            PLAYBACKTEST2 = 5,
         }
 
         public const int PACKET_SIZE = 10;

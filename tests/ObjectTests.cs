@@ -16,7 +16,7 @@ namespace NetServerLib.Tests
         [Fact]
         public void ReqMediaTypeRoundTripsThroughLengthHeader()
         {
-            byte[] btFrame = Peers.Frame(ObjectConvert.MEDIA_SESSION_TYPE.PLAVBACKTEST);
+            byte[] btFrame = Peers.Frame(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACKTEST);
             Assert.Equal(btFrame.Length.ToString("D10"), Encoding.ASCII.GetString(btFrame, 0, ObjectConvert.PACKET_SIZE));
 
             RecvPacket packet = new RecvPacket(null, btFrame.Length);
@@ -28,11 +28,11 @@ namespace NetServerLib.Tests
             Assert.Equal(btFrame.Length, packet.PacketLength);
 
             ReqMediaType req = Assert.IsType<ReqMediaType>(ObjectConvert.GetRecvData(packet));
-            Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAVBACKTEST, req.MediaSessType);
+            Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACKTEST, req.MediaSessType);
 
             TestSession session = new TestSession();
             session.DispatchPacket(packet);
-            Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAVBACKTEST, session.TakeObject());
+            Assert.Equal(ObjectConvert.MEDIA_SESSION_TYPE.PLAYBACKTEST, session.TakeObject());
             Assert.Equal(0, packet.RecvLength);
         }
 
