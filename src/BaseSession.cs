@@ -876,10 +876,10 @@ namespace NetServerLib
 
             if (chain.ChainStatus.Length == 1 && (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0)
             {
-                NVRUtil.OutputDebugString(String.Format("chain.ChainStatus.Length == 1"));
+                NVRUtil.OutputDebugString("chain.ChainStatus.Length == 1");
                 if (((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.RemoteCertificateChainErrors) || (certificate.Subject == certificate.Issuer))
                 {
-                    NVRUtil.OutputDebugString(String.Format("certificate.Subject == certificate.Issuer"));
+                    NVRUtil.OutputDebugString("certificate.Subject == certificate.Issuer");
                     if (chain.ChainStatus[0].Status == X509ChainStatusFlags.UntrustedRoot || chain.ChainStatus[0].Status == X509ChainStatusFlags.PartialChain)
                     {
                         NVRUtil.OutputDebugString(String.Format("chain.ChainStatus[0].Status == {0}", chain.ChainStatus[0].Status));
@@ -973,9 +973,9 @@ namespace NetServerLib
             get
             {
                 if (m_nPtclType == PROTOCOL_TYPE.TCP_SSL)
-                    return (Object)m_SslStream;
+                    return m_SslStream;
 
-                return (Object)m_Sock;
+                return m_Sock;
             }
         }
         public Boolean IsAuthenticated

@@ -335,7 +335,7 @@ namespace NetServerLib
             }
             catch (Exception ex)
             {
-                NVRUtil.OutputDebugString(ex.Message + string.Format("\n->BaseAcceptor::AC_OnSslAccepted에서 예외발생!"));
+                NVRUtil.OutputDebugString(ex.Message + "\n->BaseAcceptor::AC_OnSslAccepted에서 예외발생!");
             }
             finally
             {

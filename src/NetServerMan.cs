@@ -86,7 +86,7 @@ namespace NetServerLib
             }
             catch (Exception Exp)
             {
-                NVRUtil.OutputDebugString(Exp.Message + string.Format("\n->NetServerMan::StopListen Acceptable Exception"));
+                NVRUtil.OutputDebugString(Exp.Message + "\n->NetServerMan::StopListen Acceptable Exception");
             }
 
             return 0;
@@ -220,7 +220,7 @@ namespace NetServerLib
             }
             catch (ThreadAbortException Exp)
             {
-                NVRUtil.OutputDebugString(NVR_DEBUG_LEVEL.ERROR, this, Exp.Message + string.Format("  ->NetServerMan::RunReceiveThread에서 예외발생!"));
+                NVRUtil.OutputDebugString(NVR_DEBUG_LEVEL.ERROR, this, Exp.Message + "  ->NetServerMan::RunReceiveThread에서 예외발생!");
             }
         }
 

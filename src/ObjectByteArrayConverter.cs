@@ -47,8 +47,7 @@ namespace NetServerLib
             {
                 fixed (byte* p = sourceArray)
                 {
-                    object obj = Marshal.PtrToStructure((IntPtr)p, destinationType);
-                    return obj;
+                    return Marshal.PtrToStructure((IntPtr)p, destinationType);
                 }
             }
         }
@@ -59,8 +58,7 @@ namespace NetServerLib
             {
                 fixed (byte* p = sourceArray)
                 {
-                    object obj = Marshal.PtrToStructure((IntPtr)(p + sourceIndex), destinationType);
-                    return obj;
+                    return Marshal.PtrToStructure((IntPtr)(p + sourceIndex), destinationType);
                 }
             }
         }

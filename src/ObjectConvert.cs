@@ -103,12 +103,10 @@ namespace NetServerLib
                 return null;
             if (packet.Buffer.Length < PACKET_SIZE || packet.PacketLength < PACKET_SIZE)
                 return null;
-            int nLength = packet.PacketLength - (PACKET_SIZE);
+            int nLength = packet.PacketLength - PACKET_SIZE;
             byte[] objData = new byte[nLength];
             System.Array.Copy(packet.Buffer, PACKET_SIZE, objData, 0, nLength);
-            BaseObj obj = BytesToObject(objData) as BaseObj;
-
-            return obj;
+            return BytesToObject(objData) as BaseObj;
         }
 
         public static byte[] GetSendData(BaseObj baseObj)

@@ -117,7 +117,6 @@ namespace NetServerLib
 
                     System.Buffer.BlockCopy(m_btBuffer, 0, btBuffer, 0, m_nRecvLength);
                     m_nLength = value;
-                    m_btBuffer = null;
                     m_btBuffer = btBuffer;
                 }
                 else if(m_nRecvLength < value)
@@ -126,7 +125,6 @@ namespace NetServerLib
 
                     System.Buffer.BlockCopy(m_btBuffer, 0, btBuffer, 0, m_nRecvLength);
                     m_nLength = value;
-                    m_btBuffer = null;
                     m_btBuffer = btBuffer;
                 }
             }

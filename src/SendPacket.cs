@@ -62,7 +62,6 @@ namespace NetServerLib
 
                     System.Buffer.BlockCopy(m_btBuffer, 0, btBuffer, 0, m_btBuffer.Length);
                     m_nLength = value;
-                    m_btBuffer = null;
                     m_btBuffer = btBuffer;
                 }
 

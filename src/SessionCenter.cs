@@ -97,7 +97,6 @@ namespace NetServerLib
                 {
                     session = m_lstSession[i];
                     session.DisConnect();
-                    session = null;
 
                     m_lstSession.RemoveAt(i);
                 }
