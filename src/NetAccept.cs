@@ -6,6 +6,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 using CommonLib.Control;
+using MSLib.Control;
 
 namespace NetServerLib
 {
@@ -182,10 +183,10 @@ namespace NetServerLib
                 // Check listener
                 if (m_Listener == null)
                 {
-                    NVRUtil.OutputDebugString(1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) m_Sock==null, m_bStarted({1})", m_nPtclType, m_bStarted));
+                    NVRUtil.OutputDebugString((int)LOG_LEVEL.LOG_CODE_1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) m_Sock==null, m_bStarted({1})", m_nPtclType, m_bStarted));
                     if (m_bStarted)
                     {
-                        NVRUtil.OutputDebugString(1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) StartListen", m_nPtclType));
+                        NVRUtil.OutputDebugString((int)LOG_LEVEL.LOG_CODE_1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) StartListen", m_nPtclType));
                         StartListen();
                     }
                     return;
@@ -196,10 +197,10 @@ namespace NetServerLib
                 // Check ssl listener
                 if (m_SslListener == null)
                 {
-                    NVRUtil.OutputDebugString(1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) m_SslListener==null, m_bStarted({1})", m_nPtclType, m_bStarted));
+                    NVRUtil.OutputDebugString((int)LOG_LEVEL.LOG_CODE_1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) m_SslListener==null, m_bStarted({1})", m_nPtclType, m_bStarted));
                     if (m_bStarted)
                     {
-                        NVRUtil.OutputDebugString(1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) StartListen", m_nPtclType));
+                        NVRUtil.OutputDebugString((int)LOG_LEVEL.LOG_CODE_1, this, string.Format("[ERROR] BaseAcceptor::BeginAccept({0}) StartListen", m_nPtclType));
                         StartListen();
                     }
                     return;
@@ -228,7 +229,7 @@ namespace NetServerLib
             }
             catch (Exception ex)
             {
-                NVRUtil.OutputDebugString(2, this, string.Format("[EXCEPTION] BaseAcceptor::BeginAccept({0}) {1}", m_nPtclType, ex.Message));
+                NVRUtil.OutputDebugString((int)LOG_LEVEL.LOG_CODE_2, this, string.Format("[EXCEPTION] BaseAcceptor::BeginAccept({0}) {1}", m_nPtclType, ex.Message));
                 StartListen();
             }
         }
@@ -282,7 +283,7 @@ namespace NetServerLib
                     {
                         // 그외는 소켓 닫음
                         info.m_Client.Close();
-                        NVRUtil.OutputDebugString(1, this,
+                        NVRUtil.OutputDebugString((int)LOG_LEVEL.LOG_CODE_1, this,
                             string.Format("[ACCEPT DENIED] LISTEN({0}:{1}), REMOTE({2}:{3})",
                             m_strListenAddress == null ? "" : m_strListenAddress,
                             nPort,
@@ -307,7 +308,7 @@ namespace NetServerLib
             }
             catch (Exception ex)
             {
-                NVRUtil.OutputDebugString(2, this, string.Format("[ACCEPT DENIED] LISTEN({0},{1}) {2}", nPort, m_nPtclType, ex.Message));
+                NVRUtil.OutputDebugString((int)LOG_LEVEL.LOG_CODE_2, this, string.Format("[ACCEPT DENIED] LISTEN({0},{1}) {2}", nPort, m_nPtclType, ex.Message));
                 if (info.m_Client != null)
                 {
                     info.m_Client.Close();
